@@ -1311,6 +1311,12 @@ namespace Snmp
       {
         this.f = f;
       }
+
+      public override FSharpAsync<Unit> Invoke(Unit unitVar)
+      {
+        // Each async runs to its end before the next starts.
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.For<FSharpAsync<Unit>>(this.f, new AwaitIgnore());
+      }
     }
 
     [Serializable]
@@ -1536,6 +1542,11 @@ namespace Snmp
       {
         this.d = d;
       }
+
+      public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result)
+      {
+        return result.Item2.Equals((object)this.d, LanguagePrimitives.GenericEqualityComparer);
+      }
     }
 
     [Serializable]
@@ -1543,6 +1554,11 @@ namespace Snmp
     {
       internal ToGenericList()
       {
+      }
+
+      public override List<a> Invoke(FSharpList<a> list)
+      {
+        return new List<a>(list);
       }
     }
 
@@ -1706,7 +1722,7 @@ namespace Snmp
       {
         // The scan does not finish until this wait completes; only then does FinishScan stop the
         // listener.
-        FSharpAsync<Unit> wait = Api.el(this.collector, this.sendFunctions, this.waitfor);
+        FSharpAsync<Unit> wait = Api.resendLoop(this.collector, this.waitfor, Stopwatch.StartNew(), this.sendFunctions);
         FinishScan index = new FinishScan(this.json, this.udp, this.collector, this.listenCancel);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(wait, index);
       }
@@ -1763,12 +1779,15 @@ namespace Snmp
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class Counter
     {
+      // Started once, on first use, and shared by every scan in the process.
+      internal static readonly FSharpMailboxProcessor<FSharpAsyncReplyChannel<int>> counter = FSharpMailboxProcessor<FSharpAsyncReplyChannel<int>>.Start(new Api.Counter.CounterStart(), (FSharpOption<CancellationToken>)null);
+
       [CompilationMapping(SourceConstructFlags.Value)]
       public static FSharpMailboxProcessor<FSharpAsyncReplyChannel<int>> t
       {
         get
         {
-          return c.bv.eu;
+          return counter;
         }
       }
 
