@@ -208,7 +208,7 @@ namespace SnmpSharpNet
     /// <summary>
     /// Reads a message into Community and Pdu; throws when the bytes are not an SNMP message.
     /// </summary>
-    public int decode(byte[] buffer, int length)
+    public void decode(byte[] buffer, int length)
     {
       AsnReader message = new AsnReader(new ReadOnlyMemory<byte>(buffer, 0, length), AsnEncodingRules.BER).ReadSequence();
       message.ReadInteger();
@@ -224,7 +224,6 @@ namespace SnmpSharpNet
         Oid oid = new Oid(binding.ReadObjectIdentifier());
         this.Pdu.VbList.Add(new Vb(oid, readValue(binding)));
       }
-      return length;
     }
 
     private static AsnType readValue(AsnReader reader)
