@@ -1728,6 +1728,27 @@ namespace Snmp
       }
     }
 
+    internal class StopListening : FSharpFunc<Unit, Unit>
+    {
+      public readonly UdpClient udp;
+      public readonly CancellationTokenSource listenCancel;
+
+      internal StopListening(UdpClient udp, CancellationTokenSource listenCancel)
+      {
+        this.udp = udp;
+        this.listenCancel = listenCancel;
+      }
+
+      public override Unit Invoke(Unit unitVar)
+      {
+        // FinishScan has done the same on a scan that ran to its end; doing it again changes
+        // nothing.
+        this.listenCancel.Cancel();
+        this.udp.Close();
+        return null;
+      }
+    }
+
     [Serializable]
     internal class Scan : FSharpFunc<Unit, FSharpAsync<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>>
     {
@@ -1772,7 +1793,10 @@ namespace Snmp
         // The full list of id and send pairs is kept so the wait step can tell which sends are
         // still unanswered.
         AwaitResponses index = new AwaitResponses(this.json, this.waitfor, udpClient, collector, cancellationTokenSource, sendFunctions);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(sendAll, index);
+        // Should a send throw (an address that IPAddress.Parse refuses), the listener is still
+        // stopped and the socket closed before the exception leaves scan.
+        FSharpAsync<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(sendAll, index);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.TryFinally<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(work, new StopListening(udpClient, cancellationTokenSource));
       }
     }
 

@@ -117,6 +117,23 @@ namespace Snmp.Tests
       Assert.Null(scan.Devices.Single().Monitors.Single().Rule.Current);
     }
 
+    private static int OpenSockets()
+    {
+      return Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget?.StartsWith("socket:") == true);
+    }
+
+    [Fact]
+    public void MalformedAddressFailsTheScanAndClosesItsSocket()
+    {
+      SnmpDeviceStruct device = Device("no address", true, "public", Monitor(SysName, "= x"));
+      device.IPAddress = "not-an-address";
+      int before = OpenSockets();
+
+      Assert.Throws<FormatException>(() => Scan(5000, device));
+
+      Assert.Equal(before, OpenSockets());
+    }
+
     [Fact]
     public void AnsweredScanReturnsWellBeforeTheWait()
     {
