@@ -882,7 +882,7 @@ namespace Snmp
 
       public override FSharpAsync<Unit> Invoke(Unit unitVar)
       {
-        FSharpAsync<int> send = Network.fk(this.udp, this.packet, this.endpoint);
+        FSharpAsync<int> send = Network.send(this.udp, this.packet, this.endpoint);
         FSharpAsync<Unit> ignored = FSharpAsync.Ignore<int>(send);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Unit>(ignored, new ReturnUnit());
       }
@@ -932,15 +932,15 @@ namespace Snmp
       {
         // The same aid is written into the request and used for the mapper entry, so the reply can
         // be matched back to its item.
-        Serializer.request request = new Serializer.request(this.p.fh, this.aid, this.p.fg);
+        Serializer.request request = new Serializer.request(this.p.community, this.aid, this.p.oid);
         PrintfFormat<FSharpFunc<int, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit> format = new PrintfFormat<FSharpFunc<int, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<int, string>>("Sending snmp packet with ID %A and description %A");
         FSharpFunc<int, FSharpFunc<string, Unit>> func = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<int, FSharpFunc<string, Unit>>>(Console.Out, format);
         // Each send and each resend writes one console line with the id and the rule description.
-        FSharpFunc<int, string>.InvokeFast<Unit>(new LogId(func), this.aid, this.p.fj.ed);
+        FSharpFunc<int, string>.InvokeFast<Unit>(new LogId(func), this.aid, this.p.rule.description);
         byte[] bytes = Serializer.getBytes(request);
-        // Every request goes to UDP port 161 at the address in ff, which IPAddress.Parse must
+        // Every request goes to UDP port 161 at the device's address, which IPAddress.Parse must
         // accept.
-        IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(this.p.ff), 161);
+        IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(this.p.ipAddress), 161);
         // A failed send is swallowed. The item stays unanswered and is sent again by the resend
         // loop until the time limit.
         FSharpAsync<Unit> send = ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith<Unit>(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new SendPacket(this.udp, bytes, endpoint)), new IgnoreSendError());
@@ -967,10 +967,10 @@ namespace Snmp
           collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData addData = (collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData)msg;
           Tuple<Serializer.request, AsnType> response = addData.item1;
           Data.t data = addData.item2;
-          Rule r = data.fj;
+          Rule r = data.rule;
           // A rule text that fails to parse is still recorded as a result, with a "Parse Error"
           // evaluation. Its request therefore counts as answered and is not resent.
-          FSharpOption<Tuple<Op, SnmpValue>> matchValue = Evaluation.parse(data.fj.ec);
+          FSharpOption<Tuple<Op, SnmpValue>> matchValue = Evaluation.parse(data.rule.alertIf);
           Evaluation.t t;
           if ((object)matchValue == null)
           {
@@ -1037,7 +1037,7 @@ namespace Snmp
       public override int Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t> tupledArg)
       {
         Tuple<Serializer.request, AsnType> request = tupledArg.Item1;
-        return request.Item1.ey;
+        return request.Item1.id;
       }
     }
 
@@ -1085,8 +1085,8 @@ namespace Snmp
 
       public override mapperMsg Invoke(FSharpAsyncReplyChannel<FSharpOption<Data.t>> r)
       {
-        // The lookup key is the request id, ey, of the decoded request.
-        return mapperMsg.NewFetchMapper(this.s.Item1.ey, r);
+        // The lookup key is the request id of the decoded request.
+        return mapperMsg.NewFetchMapper(this.s.Item1.id, r);
       }
     }
 
@@ -1163,7 +1163,7 @@ namespace Snmp
 
       public override FSharpAsync<Unit> Invoke(Unit unitVar)
       {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Tuple<byte[], IPEndPoint>, Unit>(Network.fn(this.udp, this.endpoint), new HandleDatagram(this.mapper, this.source));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Tuple<byte[], IPEndPoint>, Unit>(Network.receive(this.udp, this.endpoint), new HandleDatagram(this.mapper, this.source));
       }
     }
 
@@ -1272,8 +1272,8 @@ namespace Snmp
 
       public override bool Invoke(Data.t t)
       {
-        // Keeps the item only when fd is true.
-        return t.fd;
+        // Keeps the item only when its device is enabled.
+        return t.isEnabled;
       }
     }
 
@@ -1359,7 +1359,7 @@ namespace Snmp
       public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> a)
       {
         // Matches a collected result to a send by comparing request ids.
-        int num = a.Item1.Item1.ey;
+        int num = a.Item1.Item1.id;
         Tuple<int, FSharpAsync<Unit>> tuple = this.t;
         return num == tuple.Item1;
       }
@@ -1780,7 +1780,7 @@ namespace Snmp
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         // The listener starts before any send, so a reply that arrives quickly is still received.
         FSharpAsync.Start(listen, FSharpOption<CancellationToken>.Some(cancellationTokenSource.Token));
-        // Only items whose fd is true are sent. The others still appear in the output through line
+        // Only items of enabled devices are sent. The others still appear in the output through line
         // 1544, without values.
         IEnumerable<Data.t> enabled = SeqModule.Filter<Data.t>(new EnabledOnly(), Data.flat(this.json));
         IEnumerable<Tuple<int, FSharpAsync<Unit>>> prepared = SeqModule.Map<Data.t, Tuple<int, FSharpAsync<Unit>>>(new PrepareSend(udpClient, mapper), enabled);

@@ -8,67 +8,67 @@ using Newtonsoft.Json;
 namespace Snmp
 {
   /// <summary>
-  /// A monitor's rule: ec is the AlertIf text and ed the Description.
+  /// A monitor's rule: its AlertIf text and its Description.
   /// </summary>
   public sealed class Rule : IStructuralEquatable
   {
-    public readonly string ec;
-    public readonly string ed;
+    public readonly string alertIf;
+    public readonly string description;
 
-    public Rule(string ec, string ed)
+    public Rule(string alertIf, string description)
     {
-      this.ec = ec;
-      this.ed = ed;
+      this.alertIf = alertIf;
+      this.description = description;
     }
 
     public bool Equals(object obj, IEqualityComparer comp)
     {
       Rule other = obj as Rule;
-      return (object)other != null && string.Equals(this.ec, other.ec) && string.Equals(this.ed, other.ed);
+      return (object)other != null && string.Equals(this.alertIf, other.alertIf) && string.Equals(this.description, other.description);
     }
 
     public int GetHashCode(IEqualityComparer comp)
     {
-      return HashCode.Combine(this.ec, this.ed);
+      return HashCode.Combine(this.alertIf, this.description);
     }
   }
 
   public static class Data
   {
     /// <summary>
-    /// One monitor of one device: fd IsEnabled, fe device Name, ff IPAddress, fg OID, fh Community,
-    /// fi monitor Name and fj its Rule. Two items are equal when all their fields are.
+    /// One monitor of one device, with the device's fields that a request needs. Two items are equal
+    /// when all their fields are.
     /// </summary>
     public sealed class t : IStructuralEquatable
     {
-      public readonly bool fd;
-      public readonly string fe;
-      public readonly string ff;
-      public readonly string fg;
-      public readonly string fh;
-      public readonly string fi;
-      public readonly Rule fj;
+      public readonly bool isEnabled;
+      public readonly string deviceName;
+      public readonly string ipAddress;
+      public readonly string oid;
+      public readonly string community;
+      public readonly string monitorName;
+      public readonly Rule rule;
 
-      public t(bool fd, string fe, string ff, string fg, string fh, string fi, Rule fj)
+      public t(bool isEnabled, string deviceName, string ipAddress, string oid, string community, string monitorName, Rule rule)
       {
-        this.fd = fd;
-        this.fe = fe;
-        this.ff = ff;
-        this.fg = fg;
-        this.fh = fh;
-        this.fi = fi;
-        this.fj = fj;
+        this.isEnabled = isEnabled;
+        this.deviceName = deviceName;
+        this.ipAddress = ipAddress;
+        this.oid = oid;
+        this.community = community;
+        this.monitorName = monitorName;
+        this.rule = rule;
       }
 
       public bool Equals(object obj, IEqualityComparer comp)
       {
         t other = obj as t;
-        return (object)other != null && this.fd == other.fd && string.Equals(this.fe, other.fe) && string.Equals(this.ff, other.ff) && string.Equals(this.fg, other.fg) && string.Equals(this.fh, other.fh) && string.Equals(this.fi, other.fi) && this.fj.Equals(other.fj, comp);
+        return (object)other != null && this.isEnabled == other.isEnabled && string.Equals(this.deviceName, other.deviceName) && string.Equals(this.ipAddress, other.ipAddress) && string.Equals(this.oid, other.oid) && string.Equals(this.community, other.community) && string.Equals(this.monitorName, other.monitorName) && this.rule.Equals(other.rule, comp);
       }
 
       public int GetHashCode(IEqualityComparer comp)
       {
-        return HashCode.Combine(this.fd, this.fe, this.ff, this.fg, this.fh, this.fi, this.fj.GetHashCode(comp));
+        return HashCode.Combine(this.isEnabled, this.deviceName, this.ipAddress, this.oid, this.community, this.monitorName, this.rule.GetHashCode(comp));
       }
     }
 

@@ -11,7 +11,7 @@ namespace Snmp
     /// <summary>
     /// Sends one datagram; the async gives the number of bytes sent.
     /// </summary>
-    public static FSharpAsync<int> fk(UdpClient udp, byte[] bytes, IPEndPoint endpoint)
+    public static FSharpAsync<int> send(UdpClient udp, byte[] bytes, IPEndPoint endpoint)
     {
       return FSharpAsync.AwaitTask<int>(udp.SendAsync(bytes, bytes.Length, endpoint));
     }
@@ -20,7 +20,7 @@ namespace Snmp
     /// Receives one datagram and its sender. Cancelling the async ends it at once, so closing the
     /// socket afterwards raises nothing.
     /// </summary>
-    public static FSharpAsync<Tuple<byte[], IPEndPoint>> fn(UdpClient udp, IPEndPoint endpoint)
+    public static FSharpAsync<Tuple<byte[], IPEndPoint>> receive(UdpClient udp, IPEndPoint endpoint)
     {
       return FSharpAsync.FromBeginEnd<Tuple<byte[], IPEndPoint>>(new BeginReceive(udp), new EndReceive(udp, endpoint), (FSharpOption<FSharpFunc<Unit, Unit>>)null);
     }

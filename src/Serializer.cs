@@ -8,38 +8,38 @@ namespace Snmp
   public static class Serializer
   {
     /// <summary>
-    /// An SNMPv2c GetRequest: ex is the community, ey the request id and ez the OID.
+    /// An SNMPv2c GetRequest: the community, the request id and the OID.
     /// </summary>
     public sealed class request : IStructuralEquatable
     {
-      public readonly string ex;
-      public readonly int ey;
-      public readonly string ez;
+      public readonly string community;
+      public readonly int id;
+      public readonly string oid;
 
-      public request(string ex, int ey, string ez)
+      public request(string community, int id, string oid)
       {
-        this.ex = ex;
-        this.ey = ey;
-        this.ez = ez;
+        this.community = community;
+        this.id = id;
+        this.oid = oid;
       }
 
       public bool Equals(object obj, IEqualityComparer comp)
       {
         request other = obj as request;
-        return (object)other != null && string.Equals(this.ex, other.ex) && this.ey == other.ey && string.Equals(this.ez, other.ez);
+        return (object)other != null && string.Equals(this.community, other.community) && this.id == other.id && string.Equals(this.oid, other.oid);
       }
 
       public int GetHashCode(IEqualityComparer comp)
       {
-        return HashCode.Combine(this.ex, this.ey, this.ez);
+        return HashCode.Combine(this.community, this.id, this.oid);
       }
     }
 
     public static byte[] getBytes(request r)
     {
-      SnmpV2Packet packet = new SnmpV2Packet(r.ex);
-      packet.Pdu.RequestId = r.ey;
-      packet.Pdu.VbList.Add(new Vb(new Oid(r.ez), new Null()));
+      SnmpV2Packet packet = new SnmpV2Packet(r.community);
+      packet.Pdu.RequestId = r.id;
+      packet.Pdu.VbList.Add(new Vb(new Oid(r.oid), new Null()));
       return packet.encode();
     }
 

@@ -41,10 +41,10 @@ namespace Snmp.Tests
 
       List<Data.t> items = Data.flat(json).ToList();
 
-      Assert.Equal(new[] { "m1", "m2", "m3" }, items.Select(t => t.fi));
-      Assert.Equal(new[] { false, false, true }, items.Select(t => t.fd));
+      Assert.Equal(new[] { "m1", "m2", "m3" }, items.Select(t => t.monitorName));
+      Assert.Equal(new[] { false, false, true }, items.Select(t => t.isEnabled));
       Data.t last = items[2];
-      Assert.Equal(new[] { "on", "10.0.0.2", "1.3", "c2", "= 3", "d3" }, new[] { last.fe, last.ff, last.fg, last.fh, last.fj.ec, last.fj.ed });
+      Assert.Equal(new[] { "on", "10.0.0.2", "1.3", "c2", "= 3", "d3" }, new[] { last.deviceName, last.ipAddress, last.oid, last.community, last.rule.alertIf, last.rule.description });
       // Two monitors of one device on one OID differ by their rules alone, and each finds only
       // its own result.
       Assert.False(items[0].Equals(items[1], LanguagePrimitives.GenericEqualityComparer));

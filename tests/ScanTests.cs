@@ -75,7 +75,7 @@ namespace Snmp.Tests
       Assert.Equal(new[] { true, false, true, false }, rules.Select(r => r.InAlert));
       Assert.All(rules, r => Assert.Null(r.Error));
       foreach (Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result in scan.Results)
-        Assert.Contains($"Sending snmp packet with ID {result.Item1.Item1.ey} and description \"rule on {result.Item2.fg}\"", scan.Console);
+        Assert.Contains($"Sending snmp packet with ID {result.Item1.Item1.id} and description \"rule on {result.Item2.oid}\"", scan.Console);
       Assert.DoesNotContain("Error receiving", scan.Console);
     }
 
@@ -97,7 +97,7 @@ namespace Snmp.Tests
     {
       Scanned scan = Scan(5000, Device("on", true, "public", Monitor(SysName, "= x")), Device("off", false, "public", Monitor(SysName, "= y")));
 
-      Assert.Equal("on", Assert.Single(scan.Results).Item2.fe);
+      Assert.Equal("on", Assert.Single(scan.Results).Item2.deviceName);
       SnmpDeviceStruct off = scan.Devices[1];
       SnmpMonitorStruct monitor = off.Monitors.Single();
       Assert.Equal(new[] { "off", "monitor " + SysName, SysName, "rule on " + SysName, "= y" }, new[] { off.Name, monitor.Name, monitor.OID, monitor.Rule.Description, monitor.Rule.AlertIf });
