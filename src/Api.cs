@@ -45,7 +45,7 @@ namespace Snmp
     }
 
     /// <summary>
-    /// Callers pass a matchValue that is Some; the Value access on line 46 depends on it.
+    /// Callers pass a matchValue that is Some; the Value access below depends on it.
     /// </summary>
     internal static Evaluation.t evaluate(Tuple<Serializer.request, AsnType> p, Rule r, FSharpOption<Tuple<Op, SnmpValue>> matchValue, Unit unitVar)
     {
@@ -112,7 +112,8 @@ namespace Snmp
     }
 
     /// <summary>
-    /// Returns the first matching result. Because of line 918 that is the most recently added one.
+    /// Returns the first matching result. The collector puts new results at the front, so that is
+    /// the most recently added one.
     /// </summary>
     internal static FSharpOption<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> findResult(FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> results, Data.t d)
     {
@@ -1780,8 +1781,8 @@ namespace Snmp
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         // The listener starts before any send, so a reply that arrives quickly is still received.
         FSharpAsync.Start(listen, FSharpOption<CancellationToken>.Some(cancellationTokenSource.Token));
-        // Only items of enabled devices are sent. The others still appear in the output through line
-        // 1544, without values.
+        // Only items of enabled devices are sent. The others still appear in the output through
+        // MapMonitor, without values.
         IEnumerable<Data.t> enabled = SeqModule.Filter<Data.t>(new EnabledOnly(), Data.flat(this.json));
         IEnumerable<Tuple<int, FSharpAsync<Unit>>> prepared = SeqModule.Map<Data.t, Tuple<int, FSharpAsync<Unit>>>(new PrepareSend(udpClient, mapper), enabled);
         // The sequence is made into a list once here, so PrepareSend runs once per item. Each item
