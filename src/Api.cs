@@ -18,7 +18,7 @@ using SnmpSharpNet;
 namespace Snmp
 {
   [CompilationMapping(SourceConstructFlags.Module)]
-  public static partial class Api
+  public static class Api
   {
     /// <summary>
     /// The map is immutable, so each message starts the next loop with either a new map or the same
@@ -145,7 +145,7 @@ namespace Snmp
       Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result = matchValue.Value;
       Tuple<Serializer.request, AsnType> response = result.Item1;
       Evaluation.t evaluation = result.Item3;
-      if ((object)evaluation is Evaluation.t.EvaluatedError)
+      if (evaluation is Evaluation.t.EvaluatedError)
       {
         Evaluation.t.EvaluatedError error = (Evaluation.t.EvaluatedError)evaluation;
         string message = error.item2;
@@ -182,7 +182,6 @@ namespace Snmp
       MapMonitor f = new MapMonitor(results, device);
       List<SnmpMonitorStruct> monitors = device.Monitors;
       FSharpList<SnmpMonitorStruct> mapped = ListModule.Map<SnmpMonitorStruct, SnmpMonitorStruct>(f, SeqModule.ToList<SnmpMonitorStruct>(monitors));
-      FSharpFunc<FSharpList<SnmpMonitorStruct>, List<SnmpMonitorStruct>> toList = toGenericList<SnmpMonitorStruct>();
       return new List<SnmpMonitorStruct>(mapped);
     }
 
@@ -194,7 +193,6 @@ namespace Snmp
       MapDevice f = new MapDevice(results);
       List<SnmpDeviceStruct> devices = root.Devices;
       FSharpList<SnmpDeviceStruct> mapped = ListModule.Map<SnmpDeviceStruct, SnmpDeviceStruct>(f, SeqModule.ToList<SnmpDeviceStruct>(devices));
-      FSharpFunc<FSharpList<SnmpDeviceStruct>, List<SnmpDeviceStruct>> toList = toGenericList<SnmpDeviceStruct>();
       return new List<SnmpDeviceStruct>(mapped);
     }
 
@@ -206,7 +204,6 @@ namespace Snmp
       MapGroup f = new MapGroup(results);
       List<SnmpGroupStruct> groups = root.Groups;
       FSharpList<SnmpGroupStruct> mapped = ListModule.Map<SnmpGroupStruct, SnmpGroupStruct>(f, SeqModule.ToList<SnmpGroupStruct>(groups));
-      FSharpFunc<FSharpList<SnmpGroupStruct>, List<SnmpGroupStruct>> toList = toGenericList<SnmpGroupStruct>();
       return new List<SnmpGroupStruct>(mapped);
     }
 
@@ -244,8 +241,7 @@ namespace Snmp
         [DebuggerNonUserCode]
         get
         {
-          int tag = this.Tag;
-          return tag == 1;
+          return this.Tag == 1;
         }
       }
 
@@ -262,8 +258,7 @@ namespace Snmp
         [DebuggerNonUserCode]
         get
         {
-          int tag = this.Tag;
-          return tag == 0;
+          return this.Tag == 0;
         }
       }
 
@@ -276,7 +271,7 @@ namespace Snmp
         {
           // A message is either AddData or FetchResult, so any value that is not AddData has Tag
           // 0.
-          return (object)this is collectormsg<T>.AddData ? 1 : 0;
+          return this is collectormsg<T>.AddData ? 1 : 0;
         }
       }
 
@@ -296,7 +291,7 @@ namespace Snmp
         if ((object)this != null)
         {
           int num = 0;
-          if ((object)this is collectormsg<T>.FetchResult)
+          if (this is collectormsg<T>.FetchResult)
           {
             collectormsg<T>.FetchResult fetchResult = (collectormsg<T>.FetchResult)this;
             num = 0;
@@ -330,13 +325,13 @@ namespace Snmp
           collectormsg<T> other = obj as collectormsg<T>;
           if ((object)other != null)
           {
-            int num1 = (object)this is collectormsg<T>.AddData ? 1 : 0;
-            int num2 = (object)other is collectormsg<T>.AddData ? 1 : 0;
+            int num1 = this is collectormsg<T>.AddData ? 1 : 0;
+            int num2 = other is collectormsg<T>.AddData ? 1 : 0;
 
             // Two messages of different cases are never equal.
             if (num1 == num2)
             {
-              if ((object)this is collectormsg<T>.FetchResult)
+              if (this is collectormsg<T>.FetchResult)
               {
                 collectormsg<T>.FetchResult fetchResult1 = (collectormsg<T>.FetchResult)this;
                 collectormsg<T>.FetchResult fetchResult2 = (collectormsg<T>.FetchResult)other;
@@ -349,7 +344,7 @@ namespace Snmp
                 Tuple<Serializer.request, AsnType> item1 = addData1.item1;
                 Tuple<Serializer.request, AsnType> tuple2 = addData2.item1;
                 bool sameResponse;
-                if (item1.Item1.Equals((object)tuple2.Item1, comp))
+                if (item1.Item1.Equals(tuple2.Item1, comp))
                   sameResponse = LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<AsnType>(comp, item1.Item2, tuple2.Item2);
                 else
                   sameResponse = false;
@@ -357,7 +352,7 @@ namespace Snmp
                 {
                   Data.t obj1 = addData1.item2;
                   Data.t obj2 = addData2.item2;
-                  return obj1.Equals((object)obj2, comp);
+                  return obj1.Equals(obj2, comp);
                 }
                 else
                   return false;
@@ -379,12 +374,12 @@ namespace Snmp
         {
           if ((object)obj != null)
           {
-            int num1 = (object)this is collectormsg<T>.AddData ? 1 : 0;
-            int num2 = (object)obj is collectormsg<T>.AddData ? 1 : 0;
+            int num1 = this is collectormsg<T>.AddData ? 1 : 0;
+            int num2 = obj is collectormsg<T>.AddData ? 1 : 0;
 
             if (num1 == num2)
             {
-              if ((object)this is collectormsg<T>.FetchResult)
+              if (this is collectormsg<T>.FetchResult)
               {
                 collectormsg<T>.FetchResult fetchResult1 = (collectormsg<T>.FetchResult)this;
                 collectormsg<T>.FetchResult fetchResult2 = (collectormsg<T>.FetchResult)obj;
@@ -510,8 +505,7 @@ namespace Snmp
         [DebuggerNonUserCode]
         get
         {
-          int tag = this.Tag;
-          return tag == 1;
+          return this.Tag == 1;
         }
       }
 
@@ -528,8 +522,7 @@ namespace Snmp
         [DebuggerNonUserCode]
         get
         {
-          int tag = this.Tag;
-          return tag == 0;
+          return this.Tag == 0;
         }
       }
 
@@ -541,7 +534,7 @@ namespace Snmp
         get
         {
           // A message is either AddMap or FetchMapper, so any value that is not AddMap has Tag 0.
-          return (object)this is mapperMsg.AddMap ? 1 : 0;
+          return this is mapperMsg.AddMap ? 1 : 0;
         }
       }
 
@@ -560,7 +553,7 @@ namespace Snmp
         if ((object)this != null)
         {
           int num = 0;
-          if ((object)this is mapperMsg.FetchMapper)
+          if (this is mapperMsg.FetchMapper)
           {
             mapperMsg.FetchMapper fetchMapper1 = (mapperMsg.FetchMapper)this;
             num = 0;
@@ -593,12 +586,12 @@ namespace Snmp
           mapperMsg other = obj as mapperMsg;
           if ((object)other != null)
           {
-            int num1 = (object)this is mapperMsg.AddMap ? 1 : 0;
-            int num2 = (object)other is mapperMsg.AddMap ? 1 : 0;
+            int num1 = this is mapperMsg.AddMap ? 1 : 0;
+            int num2 = other is mapperMsg.AddMap ? 1 : 0;
 
             if (num1 == num2)
             {
-              if ((object)this is mapperMsg.FetchMapper)
+              if (this is mapperMsg.FetchMapper)
               {
                 mapperMsg.FetchMapper fetchMapper1 = (mapperMsg.FetchMapper)this;
                 mapperMsg.FetchMapper fetchMapper2 = (mapperMsg.FetchMapper)other;
@@ -612,7 +605,7 @@ namespace Snmp
                 {
                   Data.t obj1 = addMap1.item2;
                   Data.t obj2 = addMap2.item2;
-                  return obj1.Equals((object)obj2, comp);
+                  return obj1.Equals(obj2, comp);
                 }
                 else
                   return false;
@@ -634,12 +627,12 @@ namespace Snmp
         {
           if ((object)obj != null)
           {
-            int num1 = (object)this is mapperMsg.AddMap ? 1 : 0;
-            int num2 = (object)obj is mapperMsg.AddMap ? 1 : 0;
+            int num1 = this is mapperMsg.AddMap ? 1 : 0;
+            int num2 = obj is mapperMsg.AddMap ? 1 : 0;
 
             if (num1 == num2)
             {
-              if ((object)this is mapperMsg.FetchMapper)
+              if (this is mapperMsg.FetchMapper)
               {
                 mapperMsg.FetchMapper fetchMapper1 = (mapperMsg.FetchMapper)this;
                 mapperMsg.FetchMapper fetchMapper2 = (mapperMsg.FetchMapper)obj;
@@ -769,7 +762,7 @@ namespace Snmp
 
       public override FSharpAsync<a> Invoke(mapperMsg msg)
       {
-        if ((object)msg is mapperMsg.AddMap)
+        if (msg is mapperMsg.AddMap)
         {
           mapperMsg.AddMap addMap = (mapperMsg.AddMap)msg;
           int id = addMap.item1;
@@ -963,7 +956,7 @@ namespace Snmp
 
       public override FSharpAsync<a> Invoke(collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> msg)
       {
-        if ((object)msg is collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData)
+        if (msg is collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData)
         {
           collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData addData = (collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>.AddData)msg;
           Tuple<Serializer.request, AsnType> response = addData.item1;
@@ -1304,7 +1297,7 @@ namespace Snmp
       }
     }
 
-    internal partial class RunAll : FSharpFunc<Unit, FSharpAsync<Unit>>
+    internal class RunAll : FSharpFunc<Unit, FSharpAsync<Unit>>
     {
       public readonly IEnumerable<FSharpAsync<Unit>> f;
 
@@ -1329,8 +1322,7 @@ namespace Snmp
 
       public override FSharpAsync<Unit> Invoke(Tuple<int, FSharpAsync<Unit>> tupledArg)
       {
-        FSharpAsync<Unit> send = tupledArg.Item2;
-        return send;
+        return tupledArg.Item2;
       }
     }
 
@@ -1535,7 +1527,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal partial class MatchesData : FSharpFunc<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>, bool>
+    internal class MatchesData : FSharpFunc<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>, bool>
     {
       public readonly Data.t d;
 
@@ -1546,12 +1538,12 @@ namespace Snmp
 
       public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result)
       {
-        return result.Item2.Equals((object)this.d, LanguagePrimitives.GenericEqualityComparer);
+        return result.Item2.Equals(this.d, LanguagePrimitives.GenericEqualityComparer);
       }
     }
 
     [Serializable]
-    internal partial class ToGenericList<a> : FSharpFunc<FSharpList<a>, List<a>>
+    internal class ToGenericList<a> : FSharpFunc<FSharpList<a>, List<a>>
     {
       internal ToGenericList()
       {
@@ -1667,7 +1659,7 @@ namespace Snmp
         snmpDocumentStruct1.Groups = Api.mapGroups(results, JsonConvert.DeserializeObject<SnmpDocumentStruct>(this.json));
         SnmpDocumentStruct snmpDocumentStruct = snmpDocumentStruct1;
         // The result document is serialized with default Newtonsoft.Json settings.
-        string str = JsonConvert.SerializeObject((object)snmpDocumentStruct);
+        string str = JsonConvert.SerializeObject(snmpDocumentStruct);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(new Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>(results, str));
       }
     }
@@ -1771,12 +1763,11 @@ namespace Snmp
         FSharpMailboxProcessor<mapperMsg> mapper = FSharpMailboxProcessor<mapperMsg>.Start(new MapperStart(), (FSharpOption<CancellationToken>)null);
         FSharpMailboxProcessor<collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>> collector = FSharpMailboxProcessor<collectormsg<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>>.Start(new CollectorStart(), (FSharpOption<CancellationToken>)null);
         Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> subject = new Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>>();
-        IDisposable subscription;
         // Responses are deduplicated by request id before they reach the collector. If both the
         // first send and a resend are answered, only one result per id is recorded.
-        Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> distinct = Observable.distinctKey<Tuple<Tuple<Serializer.request, AsnType>, Data.t>, int>(new RequestIdOf(), (IObservable<Tuple<Tuple<Serializer.request, AsnType>, Data.t>>)(object)subject);
+        Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> distinct = Observable.distinctKey<Tuple<Tuple<Serializer.request, AsnType>, Data.t>, int>(new RequestIdOf(), subject);
         FSharpFunc<Tuple<Tuple<Serializer.request, AsnType>, Data.t>, Unit> func = new PostToCollector(collector);
-        subscription = CommonExtensions.SubscribeToObservable<Tuple<Tuple<Serializer.request, AsnType>, Data.t>>((IObservable<Tuple<Tuple<Serializer.request, AsnType>, Data.t>>)(object)distinct, func);
+        CommonExtensions.SubscribeToObservable<Tuple<Tuple<Serializer.request, AsnType>, Data.t>>(distinct, func);
         FSharpAsync<Unit> listen = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new Listen(endpoint, udpClient, mapper, subject));
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         // The listener starts before any send, so a reply that arrives quickly is still received.
