@@ -29,9 +29,9 @@ namespace Snmp
       return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(new MapperNext<a>(inbox, m));
     }
 
-    internal static FSharpAsync<Unit> sendRequest(UdpClient udp, Data.t p, int aid)
+    internal static FSharpAsync<Unit> sendRequest(UdpClient udp, Data.t data, int id)
     {
-      return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new SendRequest(udp, p, aid));
+      return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new SendRequest(udp, data, id));
     }
 
     /// <summary>
@@ -188,10 +188,10 @@ namespace Snmp
     /// <summary>
     /// Device fields are copied unchanged, and only the monitor list is rebuilt.
     /// </summary>
-    internal static List<SnmpDeviceStruct> mapDevices(FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> results, SnmpGroupStruct root)
+    internal static List<SnmpDeviceStruct> mapDevices(FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> results, SnmpGroupStruct group)
     {
       MapDevice f = new MapDevice(results);
-      List<SnmpDeviceStruct> devices = root.Devices;
+      List<SnmpDeviceStruct> devices = group.Devices;
       FSharpList<SnmpDeviceStruct> mapped = ListModule.Map<SnmpDeviceStruct, SnmpDeviceStruct>(f, SeqModule.ToList<SnmpDeviceStruct>(devices));
       return new List<SnmpDeviceStruct>(mapped);
     }
@@ -555,18 +555,18 @@ namespace Snmp
           int num = 0;
           if (this is mapperMsg.FetchMapper)
           {
-            mapperMsg.FetchMapper fetchMapper1 = (mapperMsg.FetchMapper)this;
+            mapperMsg.FetchMapper fetchMapper = (mapperMsg.FetchMapper)this;
             num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<Data.t>>>(comp, fetchMapper1.item2) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (fetchMapper1.item1 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<Data.t>>>(comp, fetchMapper.item2) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (fetchMapper.item1 + ((num << 6) + (num >> 2)));
             return num;
           }
           else
           {
-            mapperMsg.AddMap index2 = (mapperMsg.AddMap)this;
+            mapperMsg.AddMap addMap = (mapperMsg.AddMap)this;
             num = 1;
-            num = -1640531527 + (index2.item2.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (index2.item1 + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (addMap.item2.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+            num = -1640531527 + (addMap.item1 + ((num << 6) + (num >> 2)));
             return num;
           }
         }
@@ -770,10 +770,10 @@ namespace Snmp
           // A second AddMap with the same id replaces the earlier entry.
           return Api.mapperLoop<a>(this.inbox, this.m.Add(id, data));
         }
-        mapperMsg.FetchMapper fetchMapper1 = (mapperMsg.FetchMapper)msg;
-        FSharpAsyncReplyChannel<FSharpOption<Data.t>> reply = fetchMapper1.item2;
-        int index2 = fetchMapper1.item1;
-        FSharpOption<Data.t> found = MapModule.TryFind<int, Data.t>(index2, this.m);
+        mapperMsg.FetchMapper fetchMapper = (mapperMsg.FetchMapper)msg;
+        FSharpAsyncReplyChannel<FSharpOption<Data.t>> reply = fetchMapper.item2;
+        int requestId = fetchMapper.item1;
+        FSharpOption<Data.t> found = MapModule.TryFind<int, Data.t>(requestId, this.m);
         reply.Reply(found);
         return Api.mapperLoop<a>(this.inbox, this.m);
       }
@@ -816,16 +816,16 @@ namespace Snmp
     internal class LogDescription : FSharpFunc<string, Unit>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public readonly FSharpFunc<string, Unit> clo2;
+      public readonly FSharpFunc<string, Unit> print;
 
-      internal LogDescription(FSharpFunc<string, Unit> clo2)
+      internal LogDescription(FSharpFunc<string, Unit> print)
       {
-        this.clo2 = clo2;
+        this.print = print;
       }
 
-      public override Unit Invoke(string arg20)
+      public override Unit Invoke(string description)
       {
-        return this.clo2.Invoke(arg20);
+        return this.print.Invoke(description);
       }
     }
 
@@ -833,17 +833,16 @@ namespace Snmp
     internal class LogId : FSharpFunc<int, FSharpFunc<string, Unit>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public readonly FSharpFunc<int, FSharpFunc<string, Unit>> clo1;
+      public readonly FSharpFunc<int, FSharpFunc<string, Unit>> print;
 
-      internal LogId(FSharpFunc<int, FSharpFunc<string, Unit>> clo1)
+      internal LogId(FSharpFunc<int, FSharpFunc<string, Unit>> print)
       {
-        this.clo1 = clo1;
+        this.print = print;
       }
 
-      public override FSharpFunc<string, Unit> Invoke(int arg10)
+      public override FSharpFunc<string, Unit> Invoke(int id)
       {
-        FSharpFunc<string, Unit> clo2 = this.clo1.Invoke(arg10);
-        return new LogDescription(clo2);
+        return new LogDescription(this.print.Invoke(id));
       }
     }
 
@@ -912,29 +911,29 @@ namespace Snmp
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public readonly UdpClient udp;
-      public readonly Data.t p;
-      public readonly int aid;
+      public readonly Data.t data;
+      public readonly int id;
 
-      internal SendRequest(UdpClient udp, Data.t p, int aid)
+      internal SendRequest(UdpClient udp, Data.t data, int id)
       {
         this.udp = udp;
-        this.p = p;
-        this.aid = aid;
+        this.data = data;
+        this.id = id;
       }
 
       public override FSharpAsync<Unit> Invoke(Unit unitVar)
       {
-        // The same aid is written into the request and used for the mapper entry, so the reply can
+        // The same id is written into the request and used for the mapper entry, so the reply can
         // be matched back to its item.
-        Serializer.request request = new Serializer.request(this.p.community, this.aid, this.p.oid);
+        Serializer.request request = new Serializer.request(this.data.community, this.id, this.data.oid);
         PrintfFormat<FSharpFunc<int, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit> format = new PrintfFormat<FSharpFunc<int, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<int, string>>("Sending snmp packet with ID %A and description %A");
         FSharpFunc<int, FSharpFunc<string, Unit>> func = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<int, FSharpFunc<string, Unit>>>(Console.Out, format);
         // Each send and each resend writes one console line with the id and the rule description.
-        FSharpFunc<int, string>.InvokeFast<Unit>(new LogId(func), this.aid, this.p.rule.description);
+        FSharpFunc<int, string>.InvokeFast<Unit>(new LogId(func), this.id, this.data.rule.description);
         byte[] bytes = Serializer.getBytes(request);
         // Every request goes to UDP port 161 at the device's address, which IPAddress.Parse must
         // accept.
-        IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(this.p.ipAddress), 161);
+        IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(this.data.ipAddress), 161);
         // A failed send is swallowed. The item stays unanswered and is sent again by the resend
         // loop until the time limit.
         FSharpAsync<Unit> send = ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith<Unit>(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new SendPacket(this.udp, bytes, endpoint)), new IgnoreSendError());
@@ -1070,17 +1069,17 @@ namespace Snmp
     [Serializable]
     internal class FetchMapperFor : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Data.t>>, mapperMsg>
     {
-      public readonly Tuple<Serializer.request, AsnType> s;
+      public readonly Tuple<Serializer.request, AsnType> response;
 
-      internal FetchMapperFor(Tuple<Serializer.request, AsnType> s)
+      internal FetchMapperFor(Tuple<Serializer.request, AsnType> response)
       {
-        this.s = s;
+        this.response = response;
       }
 
       public override mapperMsg Invoke(FSharpAsyncReplyChannel<FSharpOption<Data.t>> r)
       {
         // The lookup key is the request id of the decoded request.
-        return mapperMsg.NewFetchMapper(this.s.Item1.id, r);
+        return mapperMsg.NewFetchMapper(this.response.Item1.id, r);
       }
     }
 
@@ -1088,12 +1087,12 @@ namespace Snmp
     internal class PublishResponse : FSharpFunc<FSharpOption<Data.t>, FSharpAsync<Unit>>
     {
       public readonly Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> source;
-      public readonly Tuple<Serializer.request, AsnType> s;
+      public readonly Tuple<Serializer.request, AsnType> response;
 
-      internal PublishResponse(Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> source, Tuple<Serializer.request, AsnType> s)
+      internal PublishResponse(Observable.Subject<Tuple<Tuple<Serializer.request, AsnType>, Data.t>> source, Tuple<Serializer.request, AsnType> response)
       {
         this.source = source;
-        this.s = s;
+        this.response = response;
       }
 
       public override FSharpAsync<Unit> Invoke(FSharpOption<Data.t> found)
@@ -1109,7 +1108,7 @@ namespace Snmp
         Data.t data = found.Value;
         // The pair is pushed into the subject, and the distinctKey subscription forwards it to the
         // collector.
-        this.source.Next(new Tuple<Tuple<Serializer.request, AsnType>, Data.t>(this.s, data));
+        this.source.Next(new Tuple<Tuple<Serializer.request, AsnType>, Data.t>(this.response, data));
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
       }
     }
@@ -1342,19 +1341,17 @@ namespace Snmp
     [Serializable]
     internal class HasRequestId : FSharpFunc<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>, bool>
     {
-      public readonly Tuple<int, FSharpAsync<Unit>> t;
+      public readonly Tuple<int, FSharpAsync<Unit>> send;
 
-      internal HasRequestId(Tuple<int, FSharpAsync<Unit>> t)
+      internal HasRequestId(Tuple<int, FSharpAsync<Unit>> send)
       {
-        this.t = t;
+        this.send = send;
       }
 
-      public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> a)
+      public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result)
       {
         // Matches a collected result to a send by comparing request ids.
-        int num = a.Item1.Item1.id;
-        Tuple<int, FSharpAsync<Unit>> tuple = this.t;
-        return num == tuple.Item1;
+        return result.Item1.Item1.id == this.send.Item1;
       }
     }
 
@@ -1368,10 +1365,10 @@ namespace Snmp
         this.results = results;
       }
 
-      public override bool Invoke(Tuple<int, FSharpAsync<Unit>> t)
+      public override bool Invoke(Tuple<int, FSharpAsync<Unit>> send)
       {
         // True when no collected result has this send's id.
-        return !ListModule.Exists<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>(new HasRequestId(t), this.results);
+        return !ListModule.Exists<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>(new HasRequestId(send), this.results);
       }
     }
 
@@ -1466,8 +1463,8 @@ namespace Snmp
       public override FSharpAsync<Unit> Invoke(Unit slept)
       {
         FSharpAsync<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>> fetch = this.collector.PostAndAsyncReply<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>>(new FetchPartialResults(), (FSharpOption<int>)null);
-        ResendUnanswered index = new ResendUnanswered(this.collector, this.waitMilliseconds, this.timer, this.sends);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, Unit>(fetch, index);
+        ResendUnanswered resend = new ResendUnanswered(this.collector, this.waitMilliseconds, this.timer, this.sends);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, Unit>(fetch, resend);
       }
     }
 
@@ -1572,25 +1569,23 @@ namespace Snmp
         // The lookup value is built from the device and monitor fields, and findResult searches
         // the collected results with it. A monitor whose value matches no result keeps its rule
         // text but gets no Current, InAlert or Error.
-        Data.t t = new Data.t(this.device.IsEnabled, this.device.Name, this.device.IPAddress, m.OID, this.device.Community, m.Name, new Rule(m.Rule.AlertIf, m.Rule.Description));
-        FSharpOption<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> fs = Api.findResult(this.results, t);
+        Data.t lookup = new Data.t(this.device.IsEnabled, this.device.Name, this.device.IPAddress, m.OID, this.device.Community, m.Name, new Rule(m.Rule.AlertIf, m.Rule.Description));
+        FSharpOption<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> found = Api.findResult(this.results, lookup);
         // Reached for disabled devices and for requests that had no answer in time.
-        if ((object)fs == null)
+        if ((object)found == null)
         {
-          SnmpMonitorStruct snmpMonitorStruct1 = new SnmpMonitorStruct();
-          snmpMonitorStruct1.Name = m.Name;
-          snmpMonitorStruct1.OID = m.OID;
-          SnmpMonitorStruct snmpMonitorStruct2 = snmpMonitorStruct1;
-          SnmpRuleStruct snmpRuleStruct1 = new SnmpRuleStruct();
-          snmpRuleStruct1.Description = m.Rule.Description;
-          snmpRuleStruct1.AlertIf = m.Rule.AlertIf;
-          snmpMonitorStruct2.Rule = snmpRuleStruct1;
-          return snmpMonitorStruct1;
+          SnmpMonitorStruct monitor = new SnmpMonitorStruct();
+          monitor.Name = m.Name;
+          monitor.OID = m.OID;
+          SnmpRuleStruct rule = new SnmpRuleStruct();
+          rule.Description = m.Rule.Description;
+          rule.AlertIf = m.Rule.AlertIf;
+          monitor.Rule = rule;
+          return monitor;
         }
         else
         {
-          SnmpMonitorStruct snmpMonitorStruct = Api.toMonitor(m, fs, (Unit)null);
-          return snmpMonitorStruct;
+          return Api.toMonitor(m, found, (Unit)null);
         }
       }
     }
@@ -1606,16 +1601,15 @@ namespace Snmp
         this.results = results;
       }
 
-      public override SnmpDeviceStruct Invoke(SnmpDeviceStruct m)
+      public override SnmpDeviceStruct Invoke(SnmpDeviceStruct device)
       {
-        SnmpDeviceStruct snmpDeviceStruct1 = new SnmpDeviceStruct();
-        snmpDeviceStruct1.Name = m.Name;
-        snmpDeviceStruct1.IsEnabled = m.IsEnabled;
-        snmpDeviceStruct1.Community = m.Community;
-        snmpDeviceStruct1.IPAddress = m.IPAddress;
-        snmpDeviceStruct1.Monitors = Api.mapMonitors(this.results, m);
-        SnmpDeviceStruct snmpDeviceStruct = snmpDeviceStruct1;
-        return snmpDeviceStruct;
+        SnmpDeviceStruct mapped = new SnmpDeviceStruct();
+        mapped.Name = device.Name;
+        mapped.IsEnabled = device.IsEnabled;
+        mapped.Community = device.Community;
+        mapped.IPAddress = device.IPAddress;
+        mapped.Monitors = Api.mapMonitors(this.results, device);
+        return mapped;
       }
     }
 
@@ -1630,13 +1624,12 @@ namespace Snmp
         this.results = results;
       }
 
-      public override SnmpGroupStruct Invoke(SnmpGroupStruct m)
+      public override SnmpGroupStruct Invoke(SnmpGroupStruct group)
       {
-        SnmpGroupStruct snmpGroupStruct1 = new SnmpGroupStruct();
-        snmpGroupStruct1.Name = m.Name;
-        snmpGroupStruct1.Devices = Api.mapDevices(this.results, m);
-        SnmpGroupStruct snmpGroupStruct = snmpGroupStruct1;
-        return snmpGroupStruct;
+        SnmpGroupStruct mapped = new SnmpGroupStruct();
+        mapped.Name = group.Name;
+        mapped.Devices = Api.mapDevices(this.results, group);
+        return mapped;
       }
     }
 
@@ -1652,14 +1645,13 @@ namespace Snmp
 
       public override FSharpAsync<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>> Invoke(FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>> results)
       {
-        SnmpDocumentStruct snmpDocumentStruct1 = new SnmpDocumentStruct();
+        SnmpDocumentStruct document = new SnmpDocumentStruct();
         // The output is rebuilt from the original json, not from the flattened items. Devices and
         // monitors with no result (disabled, unanswered or dropped) still appear, with only their
         // names and rule text.
-        snmpDocumentStruct1.Groups = Api.mapGroups(results, JsonConvert.DeserializeObject<SnmpDocumentStruct>(this.json));
-        SnmpDocumentStruct snmpDocumentStruct = snmpDocumentStruct1;
+        document.Groups = Api.mapGroups(results, JsonConvert.DeserializeObject<SnmpDocumentStruct>(this.json));
         // The result document is serialized with default Newtonsoft.Json settings.
-        string str = JsonConvert.SerializeObject(snmpDocumentStruct);
+        string str = JsonConvert.SerializeObject(document);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(new Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>(results, str));
       }
     }
@@ -1687,8 +1679,8 @@ namespace Snmp
         this.listenCancel.Cancel();
         this.udp.Close();
         FSharpAsync<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>> fetch = this.collector.PostAndAsyncReply<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>>(new FetchFinalResults(), (FSharpOption<int>)null);
-        BuildDocument index = new BuildDocument(this.json);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(fetch, index);
+        BuildDocument build = new BuildDocument(this.json);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(fetch, build);
       }
     }
 
@@ -1716,8 +1708,8 @@ namespace Snmp
         // The scan does not finish until this wait completes; only then does FinishScan stop the
         // listener.
         FSharpAsync<Unit> wait = Api.resendLoop(this.collector, this.waitfor, Stopwatch.StartNew(), this.sendFunctions);
-        FinishScan index = new FinishScan(this.json, this.udp, this.collector, this.listenCancel);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(wait, index);
+        FinishScan finish = new FinishScan(this.json, this.udp, this.collector, this.listenCancel);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(wait, finish);
       }
     }
 
@@ -1784,10 +1776,10 @@ namespace Snmp
         FSharpAsync<Unit> sendAll = Api.runAll(sends);
         // The full list of id and send pairs is kept so the wait step can tell which sends are
         // still unanswered.
-        AwaitResponses index = new AwaitResponses(this.json, this.waitfor, udpClient, collector, cancellationTokenSource, sendFunctions);
+        AwaitResponses awaitResponses = new AwaitResponses(this.json, this.waitfor, udpClient, collector, cancellationTokenSource, sendFunctions);
         // Should a send throw (an address that IPAddress.Parse refuses), the listener is still
         // stopped and the socket closed before the exception leaves scan.
-        FSharpAsync<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(sendAll, index);
+        FSharpAsync<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Unit, Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(sendAll, awaitResponses);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.TryFinally<Tuple<FSharpList<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>, string>>(work, new StopListening(udpClient, cancellationTokenSource));
       }
     }
@@ -1848,8 +1840,8 @@ namespace Snmp
         public override FSharpAsync<a> Invoke(Unit unitVar)
         {
           FSharpAsync<FSharpAsyncReplyChannel<int>> received = this.inbox.Receive((FSharpOption<int>)null);
-          Api.Counter.CounterHandle<a> index = new Api.Counter.CounterHandle<a>(this.inbox, this.n);
-          return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpAsyncReplyChannel<int>, a>(received, index);
+          Api.Counter.CounterHandle<a> handle = new Api.Counter.CounterHandle<a>(this.inbox, this.n);
+          return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpAsyncReplyChannel<int>, a>(received, handle);
         }
       }
 
