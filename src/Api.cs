@@ -120,11 +120,6 @@ namespace Snmp
       return ListModule.TryFind<Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t>>(new MatchesData(d), results);
     }
 
-    internal static FSharpFunc<FSharpList<a>, List<a>> toGenericList<a>()
-    {
-      return new ToGenericList<a>();
-    }
-
     /// <summary>
     /// Returns null rather than an empty string, so a missing value serializes as null.
     /// </summary>
@@ -1536,19 +1531,6 @@ namespace Snmp
       public override bool Invoke(Tuple<Tuple<Serializer.request, AsnType>, Data.t, Evaluation.t> result)
       {
         return result.Item2.Equals(this.d, LanguagePrimitives.GenericEqualityComparer);
-      }
-    }
-
-    [Serializable]
-    internal class ToGenericList<a> : FSharpFunc<FSharpList<a>, List<a>>
-    {
-      internal ToGenericList()
-      {
-      }
-
-      public override List<a> Invoke(FSharpList<a> list)
-      {
-        return new List<a>(list);
       }
     }
 
